@@ -93,7 +93,8 @@ namespace Pooling
             try
             {
                 // Pass EvArgs to user callback
-                if (m_eventHandlers[i_proxy_event_handler] != null)
+                var userEventHandler = m_eventHandlers[i_proxy_event_handler];
+                if (userEventHandler != null)
                 {
                     // Create EvArgs instance by passing SocketAsyncEventArgs
                     var EvArgsArgs = Activator.CreateInstance(typeof(T0),
@@ -122,7 +123,7 @@ namespace Pooling
                     }
 
 
-                    m_eventHandlers[i_proxy_event_handler](sender, (T0) EvArgsArgs);
+                    userEventHandler(sender, (T0) EvArgsArgs);
                 }
             }
             catch (Exception ex)
