@@ -73,19 +73,19 @@ namespace Pooling
         /// </summary>
         public object Release(EventHandler<T0> eventHandler)
         {
-            var EvArgsArgsEventHandler = FindFreeEventHandler(eventHandler);
-            if (EvArgsArgsEventHandler == null)
+            var proxyEventHandler = FindFreeEventHandler(eventHandler);
+            if (proxyEventHandler == null)
                 return null;
 
-            m_eventHandlers[EvArgsArgsEventHandler] = null;
-            return EvArgsArgsEventHandler;
+            m_eventHandlers[proxyEventHandler] = null;
+            return proxyEventHandler;
         }
 
         /// <summary>
         /// The key is a fresh delegate made from a method group. It still finds its slot because
         /// delegates to the same method and target compare equal.
         /// </summary>
-        private void InvokeCallback(EventHandler<SocketAsyncEventArgs> i_proxy_event_handler,object sender, SocketAsyncEventArgs args)
+        private void InvokeCallback(EventHandler<SocketAsyncEventArgs> proxyEventHandler, object sender, SocketAsyncEventArgs args)
         {
             // T0 needs a public constructor taking one SocketAsyncEventArgs, or Activator throws.
             // A freed slot skips the callback, so a completion after Release is dropped or goes to
@@ -93,37 +93,36 @@ namespace Pooling
             try
             {
                 // Pass EvArgs to user callback
-                var userEventHandler = m_eventHandlers[i_proxy_event_handler];
+                var userEventHandler = m_eventHandlers[proxyEventHandler];
                 if (userEventHandler != null)
                 {
                     // Create EvArgs instance by passing SocketAsyncEventArgs
-                    var EvArgsArgs = Activator.CreateInstance(typeof(T0),
+                    var userEventArgs = Activator.CreateInstance(typeof(T0),
                         BindingFlags.Instance | BindingFlags.Public, null,
                         new object[1] { args }, null);
 
-                    var CurrentType = sender.GetType();
-                    var reflectionProxyFactoryType = ResolveProxyType(CurrentType);
+                    var reflectionProxyType = ResolveProxyType(sender.GetType());
 
                     // The proxy is built with its parameterless constructor, public or not. The
                     // handler then receives the proxy instead of the raw sender.
-                    if (reflectionProxyFactoryType != null)
+                    if (reflectionProxyType != null)
                     {
-                        object obj = Activator.CreateInstance(reflectionProxyFactoryType,
+                        object proxy = Activator.CreateInstance(reflectionProxyType,
                                                    BindingFlags.Public | BindingFlags.NonPublic |
                                                    BindingFlags.Instance,
                                                    null, // Binder
                                                    null, // Arguments
                                                    null); // CultureInfo
-                        var reflectionProxyFactory = obj as IReflectionProxy;
-                        if (reflectionProxyFactory != null)
+                        var reflectionProxy = proxy as IReflectionProxy;
+                        if (reflectionProxy != null)
                         {
-                            reflectionProxyFactory.BindTarget(sender);
+                            reflectionProxy.BindTarget(sender);
                         }
-                        sender = obj;
+                        sender = proxy;
                     }
 
 
-                    userEventHandler(sender, (T0) EvArgsArgs);
+                    userEventHandler(sender, (T0) userEventArgs);
                 }
             }
             catch (Exception ex)
