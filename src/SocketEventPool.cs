@@ -40,7 +40,7 @@ namespace Pooling
         /// With no argument this finds a free slot; with a handler it finds the first slot holding
         /// an equal delegate.
         /// </summary>
-        private EventHandler<SocketAsyncEventArgs> FindFreeEventHandler(EventHandler<T0> eventHandler = null)
+        private EventHandler<SocketAsyncEventArgs> FindProxyEventHandler(EventHandler<T0> eventHandler = null)
         {
             foreach (var kv in m_eventHandlers)
             {
@@ -55,7 +55,7 @@ namespace Pooling
         {
             // Once all 16 slots are taken this logs an error and returns null. The same handler
             // acquired twice occupies two slots.
-            var freeEventHandler = FindFreeEventHandler();
+            var freeEventHandler = FindProxyEventHandler();
             if (freeEventHandler == null)
             {
                 Debug.LogError("Good ol' Sockets: EventHandler<SocketAsyncEventArgs> pool depleted");
@@ -73,7 +73,7 @@ namespace Pooling
         /// </summary>
         public object Release(EventHandler<T0> eventHandler)
         {
-            var proxyEventHandler = FindFreeEventHandler(eventHandler);
+            var proxyEventHandler = FindProxyEventHandler(eventHandler);
             if (proxyEventHandler == null)
                 return null;
 
