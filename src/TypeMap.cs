@@ -11,7 +11,7 @@ namespace Pooling
         // The key is the runtime type of an event sender
         // The value is the proxy type created to wrap a sender of that type
 
-        private static readonly Dictionary<Type, Type> s_reflectionProxyFactory =
+        private static readonly Dictionary<Type, Type> s_reflectionProxyTypes =
                 new Dictionary<Type, Type>(50, new ReferenceTypeComparer());
 
         /// <summary>
@@ -33,8 +33,8 @@ namespace Pooling
 
         // Registers a reflection proxy type to be used for senders of the exact type passed
         //    \param type Runtime type of the sender
-        //    \param parentType Reflection proxy type created for such a sender
-        public static void Register(Type type, Type parentType)
+        //    \param proxyType Reflection proxy type created for such a sender
+        public static void Register(Type type, Type proxyType)
         {
             // A null type is ignored instead of throwing.
             if (type == null)
@@ -42,15 +42,15 @@ namespace Pooling
 
             // The first registration for a type wins; later calls for the same type leave it
             // unchanged.
-            if (!s_reflectionProxyFactory.ContainsKey(type))
-                s_reflectionProxyFactory.Add(type, parentType);
+            if (!s_reflectionProxyTypes.ContainsKey(type))
+                s_reflectionProxyTypes.Add(type, proxyType);
         }
 
         protected static Type ResolveProxyType(Type type)
         {
             // Returns null for an unregistered type. The argument must not be null, since
             // dictionary lookups reject null keys.
-            if (!s_reflectionProxyFactory.TryGetValue(type, out type))
+            if (!s_reflectionProxyTypes.TryGetValue(type, out type))
                 return null;
             return type;
         }
